@@ -14,6 +14,7 @@ using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace RalroVex {
@@ -53,7 +54,8 @@ namespace RalroVex {
 			// Accepting the certificate depends only on Network.AcceptCertificate.
 			if (Fingerprint.Length > 0) request.ServerCertificateValidationCallback = delegate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors) { return Network.AcceptCertificate(cert, Fingerprint); };
 			if (Token != null) request.Headers["Authorization"] = "Bearer " + Token;
-			try {
+			// Timeout holds only for the synchronous calls, so the awaited request is aborted when it runs out.
+			using (var timeout = new CancellationTokenSource(request.Timeout)) using (timeout.Token.Register(request.Abort)) try {
 				if (data != null) {
 					byte[] bytes = Encoding.UTF8.GetBytes(Json.Write(data));
 					request.ContentType = "application/json; charset=utf-8"; request.ContentLength = bytes.Length;
