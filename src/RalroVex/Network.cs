@@ -107,13 +107,13 @@ namespace RalroVex
                 Uri parsed = new Uri(new Api("https://" + input, "").Address);
                 input = hasPort ? parsed.GetLeftPart(UriPartial.Authority) : Endpoint(parsed.Host, port);
             }
-            Api scheme = new Api(input, "");
-            if (!scheme.Address.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) throw new Exception("Для подключения по сети требуется HTTPS.");
-            Uri uri = new Uri(scheme.Address);
+            Api api = new Api(input, "");
+            if (!api.Address.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) throw new Exception("Для подключения по сети требуется HTTPS.");
+            Uri uri = new Uri(api.Address);
             IPAddress ip;
             // Host names pass; only literal addresses that are not IPv4 are rejected.
             if (IPAddress.TryParse(uri.Host, out ip) && ip.AddressFamily != AddressFamily.InterNetwork) throw new Exception("Укажите IPv4-адрес сервера.");
-            return scheme.Address;
+            return api.Address;
         }
 
         public static string[] Addresses(Dictionary<string, object> cfg)
