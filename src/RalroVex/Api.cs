@@ -62,7 +62,7 @@ namespace RalroVex {
 					using (Stream s = await request.GetRequestStreamAsync()) await s.WriteAsync(bytes, 0, bytes.Length);
 				}
 				using (WebResponse response = await request.GetResponseAsync()) using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) {
-					var serializer = Json.Serializer; return serializer.DeserializeObject(await reader.ReadToEndAsync());
+					return Json.Serializer.DeserializeObject(await reader.ReadToEndAsync());
 				}
 			} catch (WebException ex) {
 				// Handles replies that carry a body, such as 4xx and 5xx statuses.
